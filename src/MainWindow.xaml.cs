@@ -240,7 +240,7 @@ namespace GalteVio
                     browserArgs += $" --remote-debugging-port={_options.RemoteDebuggingPort.Value} --remote-allow-origins=*";
                 }
 
-                var envOptions = new CoreWebView2EnvironmentOptions(browserArgs: browserArgs);
+                var envOptions = new CoreWebView2EnvironmentOptions(additionalBrowserArguments: browserArgs);
                 // Every tab view is later initialized against this one environment, so all tabs
                 // share one browser process group and one profile.
                 _env = await CoreWebView2Environment.CreateAsync(userDataFolder: _webViewProfileDir, options: envOptions);

@@ -1,26 +1,9 @@
 /*
- * Defines the kinds of action an address-bar entry can resolve to, plus an immutable result that
- * pairs a kind with its payload and display hint.
+ * Defines the immutable result of an address-bar entry, which pairs an OmniboxActionKind with its
+ * payload and display hint.
  */
 namespace GalteVio.Core
 {
-    /// <summary>
-    /// Kinds of action an address bar input can resolve to.
-    /// </summary>
-    public enum OmniboxActionKind
-    {
-        OpenSettingsWindow,
-        RamGuardCommand,
-        ZenReaderMode,
-        OpenAiAskDirectly,
-        InstantMathCalculation,
-        TranslatePageInPlace,
-        NewCleanSession,
-        YoutubePremiumEnhance,
-        AntiTrackerDecoyRedirect,
-        NormalWebNavigation
-    }
-
     public sealed class OmniboxResolution
     {
         public OmniboxActionKind Kind { get; }
