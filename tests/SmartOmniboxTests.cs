@@ -65,7 +65,7 @@ namespace GalteVio.Tests
             var answer = SmartOmnibox.ResolveOnEnter("=2^3^2", s);
             Assert.Equal(OmniboxActionKind.InstantAnswer, answer.Kind);
             Assert.Equal("512", answer.Payload);
-            Assert.Equal("37.78", SmartOmnibox.ResolveOnEnter("100 F to C", s).Payload.Split(' ')[3]);
+            Assert.Equal("100 F = 37.78 C", SmartOmnibox.ResolveOnEnter("100 F to C", s).Payload);
 
             // Division by zero, an unfinished expression and an unknown function are searched.
             Assert.Equal("https://duckduckgo.com/?q=1%2F0", SmartOmnibox.ResolveOnEnter("1/0", s).Payload);
