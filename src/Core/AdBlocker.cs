@@ -7,7 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Threading;
 
 namespace GalteVio.Core
 {
@@ -36,12 +35,10 @@ namespace GalteVio.Core
             "hotjar.com"
         };
 
-        private long _totalBlocked;
-
         public bool Enabled { get; set; } = true;
 
         /// <summary>Requests blocked since start.</summary>
-        public long TotalBlocked => Interlocked.Read(ref _totalBlocked);
+        public long TotalBlocked { get; private set; }
 
         /// <summary>
         /// True, counting the request, when its host is a listed domain or a subdomain of one.
@@ -51,7 +48,7 @@ namespace GalteVio.Core
         public bool ShouldBlock(string requestUri, string pageHost, bool isMainFrame)
         {
             if (!Enabled || isMainFrame) return false;
-            if (!Uri.TryCreate(requestUri, UriKind.Absolute, out var uri) || string.IsNullOrEmpty(uri.Host)) return false;
+            if (!Uri.TryCreate(requestUri, UriKind.Absolute, out var uri)) return false;
 
             // The page's site is its host without a leading "www.", so a page on www.example.com
             // may load from example.com and any of its subdomains.
@@ -66,7 +63,7 @@ namespace GalteVio.Core
             {
                 if (BlockedDomains.Contains(d))
                 {
-                    Interlocked.Increment(ref _totalBlocked);
+                    TotalBlocked++;
                     return true;
                 }
             }
