@@ -234,10 +234,11 @@ namespace GalteVio
                 // in.
                 string browserArgs = "--disable-background-networking --disable-sync --no-first-run --metrics-recording-only --disable-features=msEdgeSidebarV2,msUndersideButton";
                 // The debugging switches are added only for a port from 1 to 65535; a missing,
-                // zero or out-of-range value leaves them off.
+                // zero or out-of-range value leaves them off. Only the port's own loopback origins
+                // may connect from a page, so a visited site can't drive the browser.
                 if (_options.RemoteDebuggingPort.HasValue && _options.RemoteDebuggingPort.Value > 0 && _options.RemoteDebuggingPort.Value <= 65535)
                 {
-                    browserArgs += $" --remote-debugging-port={_options.RemoteDebuggingPort.Value} --remote-allow-origins=*";
+                    browserArgs += $" --remote-debugging-port={_options.RemoteDebuggingPort.Value} --remote-allow-origins=http://127.0.0.1:{_options.RemoteDebuggingPort.Value},http://localhost:{_options.RemoteDebuggingPort.Value}";
                 }
 
                 var envOptions = new CoreWebView2EnvironmentOptions(additionalBrowserArguments: browserArgs);
@@ -1074,11 +1075,12 @@ namespace GalteVio
                 await AttachWebViewAsync(tab, initialNavigate: true);
             }
 
-            // Exactly one view stays visible: this tab's.
+            // Exactly one view stays visible: the active tab's, which another click may have
+            // changed while this tab was waking.
             foreach (var t in _tabs)
             {
                 if (t.WebView != null)
-                    t.WebView.Visibility = (t == tab) ? Visibility.Visible : Visibility.Collapsed;
+                    t.WebView.Visibility = (t == _activeTab) ? Visibility.Visible : Visibility.Collapsed;
             }
 
             SyncChromeToActiveTab();
@@ -2926,10 +2928,12 @@ namespace GalteVio
             foreach (var t in _tabs.ToList())
                 DisposeTabWebView(t);
 
-            // A clean session deletes its whole profile folder; deletion failures are ignored.
-            if (_options.CleanSession && Directory.Exists(_webViewProfileDir))
+            // A clean session deletes its whole profile folder. The runtime's processes can hold
+            // its files for a moment after the views are disposed, so a failed deletion is tried
+            // again every quarter second for up to five seconds.
+            for (int attempt = 0; attempt < 20 && _options.CleanSession && Directory.Exists(_webViewProfileDir); attempt++)
             {
-                try { Directory.Delete(_webViewProfileDir, recursive: true); } catch { }
+                try { Directory.Delete(_webViewProfileDir, recursive: true); } catch { System.Threading.Thread.Sleep(250); }
             }
         }
     }

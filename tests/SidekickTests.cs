@@ -37,6 +37,13 @@ namespace GalteVio.Tests
 
             var empty = await _ai.SummarizePageAsync(new PageContext { Title = "Blank", BodyText = "Hi" }, s);
             Assert.StartsWith("Open an article or webpage first", empty);
+
+            // With an English UI and an auto target, the translated summary is asked for in
+            // English: the reply cached for "en" comes back.
+            using (var server = new StandInModelServer())
+                await _ai.TranslateAsync(summary, new BrowserSettings { AiProvider = "ollama", OllamaUrl = server.BaseUrl }, "en");
+            var translated = await _ai.SummarizePageAsync(Page, new BrowserSettings { AiProvider = "ollama", OllamaUrl = "" }, translateToUiLang: true);
+            Assert.StartsWith("[llama3.2]", translated);
         }
 
         [Fact]
@@ -87,8 +94,16 @@ namespace GalteVio.Tests
         [Fact]
         public async Task Model_TranslatesThenServesTheSameTextFromCache()
         {
+            // A failed model call is neither returned nor cached as the translation.
+            string downUrl;
+            using (var down = new StandInModelServer())
+                downUrl = down.BaseUrl;
+            var s = new BrowserSettings { AiProvider = "ollama", OllamaUrl = downUrl };
+            var failed = await _ai.TranslateAsync("merhaba dünya", s);
+            Assert.DoesNotContain("AI provider error", failed.Result);
+
             using var server = new StandInModelServer();
-            var s = new BrowserSettings { AiProvider = "ollama", OllamaUrl = server.BaseUrl };
+            s.OllamaUrl = server.BaseUrl;
             var first = await _ai.TranslateAsync("merhaba dünya", s);
             Assert.Equal("✨ AI → English", first.Label);
             Assert.Equal("[llama3.2] merhaba dünya", first.Result);

@@ -122,10 +122,10 @@ namespace GalteVio.Core
             if (HasActiveExternalAi(settings))
             {
                 // The prompt asks for the translation only, because the reply is returned and
-                // cached word for word.
+                // cached word for word; a provider error text falls through to the free endpoint.
                 var prompt = "Translate the following text accurately and naturally into " + LangDisplayName(target) + ". Return ONLY the translation, with no extra commentary:\n\n" + clean;
                 var aiOut = await CallExternalAiAsync(prompt, settings);
-                if (!string.IsNullOrWhiteSpace(aiOut))
+                if (!string.IsNullOrWhiteSpace(aiOut) && !aiOut.StartsWith("⚠ AI provider error (", StringComparison.Ordinal))
                 {
                     _translateCache[cacheKey] = aiOut;
                     return ("✨ AI → " + LangDisplayName(target), aiOut);
@@ -344,11 +344,12 @@ namespace GalteVio.Core
             var localSummary = BuildLocalExtractiveSummary(ctx, settings.Language);
             if (translateToUiLang)
             {
-                // Arabic and Turkish UIs translate into their own language. Other UIs go through
-                // ResolveTargetLanguage, which returns any explicit target setting first. Because
-                // TranslateAsync caps input at 2500 characters, long summaries are translated only
-                // in part, and only the text is returned, without the label.
-                var target = settings.Language == "ar" || settings.Language == "tr" ? settings.Language : ResolveTargetLanguage(settings, localSummary);
+                // Arabic and Turkish UIs translate into their own language. Other UIs use any
+                // explicit target setting, else English. Because TranslateAsync caps input at 2500
+                // characters, long summaries are translated only in part, and only the text is
+                // returned, without the label.
+                var target = settings.Language == "ar" || settings.Language == "tr" ? settings.Language
+                    : string.IsNullOrWhiteSpace(settings.TranslateTargetLang) || settings.TranslateTargetLang.Equals("auto", StringComparison.OrdinalIgnoreCase) ? "en" : settings.TranslateTargetLang;
                 var translated = await TranslateAsync(localSummary, settings, target);
                 return translated.Result;
             }
