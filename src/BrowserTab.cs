@@ -3,6 +3,7 @@
  * loading and translation flags, and its WebView2 control.
  */
 using System;
+using GalteVio.Core;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace GalteVio
@@ -18,7 +19,7 @@ namespace GalteVio
         /// </summary>
         public string Id { get; } = Guid.NewGuid().ToString("N").Substring(0, 8);
         public string Title { get; set; } = "New Tab";
-        public string Url { get; set; } = "meltevan://newtab";
+        public string Url { get; set; } = NewTabPage.Url;
         public DateTime LastActiveUtc { get; set; } = DateTime.UtcNow;
 
         public bool IsSleeping { get; set; }

@@ -262,7 +262,7 @@ namespace GalteVio
                 }
                 else
                 {
-                    await CreateTabAsync("meltevan://newtab", activate: true);
+                    await CreateTabAsync(NewTabPage.Url, activate: true);
                 }
 
                 // The panel can be opened at start by a launch option.
@@ -442,8 +442,8 @@ namespace GalteVio
             // title starts as the URL until the page reports its own title.
             var tab = new BrowserTab
             {
-                Url = string.IsNullOrWhiteSpace(url) ? "meltevan://newtab" : url,
-                Title = url == "meltevan://newtab" ? Locales.Tr(_settings.Language, "new_tab") : url,
+                Url = string.IsNullOrWhiteSpace(url) ? NewTabPage.Url : url,
+                Title = url == NewTabPage.Url ? Locales.Tr(_settings.Language, "new_tab") : url,
                 IsSleeping = false,
                 LastActiveUtc = DateTime.UtcNow
             };
@@ -734,7 +734,7 @@ namespace GalteVio
             {
                 try
                 {
-                    if (_env == null || tab.Url == "meltevan://newtab") return;
+                    if (_env == null || tab.Url == NewTabPage.Url) return;
 
                     // With the target set to auto, the label's language follows the UI: ar gives
                     // ar, tr gives tr, and anything else, English included, gives ar.
@@ -988,9 +988,9 @@ namespace GalteVio
             if (tab.WebView?.CoreWebView2 == null) return;
 
             var urlText = rawInput.Trim();
-            if (string.IsNullOrEmpty(urlText) || urlText.Equals("meltevan://newtab", StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(urlText) || urlText.Equals(NewTabPage.Url, StringComparison.OrdinalIgnoreCase))
             {
-                tab.Url = "meltevan://newtab";
+                tab.Url = NewTabPage.Url;
                 tab.Title = Locales.Tr(_settings.Language, "new_tab");
                 // The new-tab HTML embeds live numbers, such as sleeping tabs, blocked requests,
                 // the last memory reading and total memory saved, so it is rebuilt on every visit
@@ -1097,7 +1097,7 @@ namespace GalteVio
             if (idx < 0) return;
 
             // Only real pages are remembered for Ctrl+Shift+T.
-            if (!string.IsNullOrEmpty(tab.Url) && tab.Url != "meltevan://newtab")
+            if (!string.IsNullOrEmpty(tab.Url) && tab.Url != NewTabPage.Url)
             {
                 _closedUrls.Push(tab.Url);
             }
@@ -1108,7 +1108,7 @@ namespace GalteVio
             if (_tabs.Count == 0)
             {
                 // Not awaited; the new tab is created and activated on its own.
-                _ = CreateTabAsync("meltevan://newtab");
+                _ = CreateTabAsync(NewTabPage.Url);
                 return;
             }
 
@@ -1438,7 +1438,7 @@ namespace GalteVio
         /// </summary>
         private async Task<PageContext> ExtractActivePageContextAsync()
         {
-            if (_activeTab?.WebView?.CoreWebView2 == null || _activeTab.Url == "meltevan://newtab")
+            if (_activeTab?.WebView?.CoreWebView2 == null || _activeTab.Url == NewTabPage.Url)
             {
                 return new PageContext { Title = _activeTab?.Title ?? "", Url = _activeTab?.Url ?? "" };
             }
@@ -1603,7 +1603,7 @@ namespace GalteVio
         /// </summary>
         private async Task ToggleZenReaderAsync()
         {
-            if (_activeTab?.WebView?.CoreWebView2 == null || _activeTab.Url == "meltevan://newtab")
+            if (_activeTab?.WebView?.CoreWebView2 == null || _activeTab.Url == NewTabPage.Url)
             {
                 TxtStatusLeft.Text = "📖 Open any article or webpage to use Zen Reader Mode";
                 return;
@@ -1747,7 +1747,7 @@ namespace GalteVio
             // Captured so the results go to the tab that started the translation even if another
             // tab is activated during the await.
             var tab = _activeTab;
-            if (tab?.WebView?.CoreWebView2 == null || tab.Url == "meltevan://newtab")
+            if (tab?.WebView?.CoreWebView2 == null || tab.Url == NewTabPage.Url)
             {
                 TxtStatusLeft.Text = _settings.Language == "ar"
                     ? "🌐 افتح أي موقع أولاً ثم اضغط زر الترجمة أو الزر الأيمن لترجمة الصفحة بالكامل!"
@@ -1973,11 +1973,11 @@ namespace GalteVio
             // Text is not replaced while the user is typing in the address box.
             if (!UrlBox.IsKeyboardFocused)
             {
-                UrlBox.Text = (_activeTab.Url == "meltevan://newtab") ? "" : _activeTab.Url;
+                UrlBox.Text = (_activeTab.Url == NewTabPage.Url) ? "" : _activeTab.Url;
             }
 
             bool isHttps = _activeTab.Url.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
-            bool isNewTab = _activeTab.Url == "meltevan://newtab";
+            bool isNewTab = _activeTab.Url == NewTabPage.Url;
             // The new-tab page shows the dove in green, https shows a lock in green, and anything
             // else an info sign in amber.
             TxtLockIcon.Text = isNewTab ? "🕊" : (isHttps ? "🔒" : "ℹ");
@@ -2286,7 +2286,7 @@ namespace GalteVio
         // ==========================================================
         private async void BtnNewTab_Click(object sender, RoutedEventArgs e)
         {
-            await CreateTabAsync("meltevan://newtab");
+            await CreateTabAsync(NewTabPage.Url);
         }
 
         private void BtnBack_Click(object sender, RoutedEventArgs e)
@@ -2311,13 +2311,13 @@ namespace GalteVio
             if (core == null || _activeTab == null) return;
 
             if (_activeTab.IsLoading) core.Stop();
-            else if (_activeTab.Url == "meltevan://newtab") NavigateTab(_activeTab, "meltevan://newtab");
+            else if (_activeTab.Url == NewTabPage.Url) NavigateTab(_activeTab, NewTabPage.Url);
             else core.Reload();
         }
 
         private void BtnHome_Click(object sender, RoutedEventArgs e)
         {
-            if (_activeTab != null) NavigateTab(_activeTab, "meltevan://newtab");
+            if (_activeTab != null) NavigateTab(_activeTab, NewTabPage.Url);
         }
 
         private async void BtnTranslatePage_Click(object sender, RoutedEventArgs e)
@@ -2426,8 +2426,8 @@ namespace GalteVio
                 _settings.Save(_dataDir);
                 TxtProBadge.Visibility = _settings.IsSupporter ? Visibility.Visible : Visibility.Collapsed;
                 ApplyLocalizedLabels();
-                if (_activeTab?.Url == "meltevan://newtab")
-                    NavigateTab(_activeTab, "meltevan://newtab");
+                if (_activeTab?.Url == NewTabPage.Url)
+                    NavigateTab(_activeTab, NewTabPage.Url);
             }
         }
 
@@ -2524,7 +2524,7 @@ namespace GalteVio
         private void BtnBookmarkStar_Click(object sender, RoutedEventArgs e)
         {
             // The new-tab page cannot be bookmarked.
-            if (_activeTab == null || _activeTab.Url == "meltevan://newtab") return;
+            if (_activeTab == null || _activeTab.Url == NewTabPage.Url) return;
             var found = _settings.Bookmarks.FirstOrDefault(b => b.Url.Equals(_activeTab.Url, StringComparison.OrdinalIgnoreCase));
             if (found != null)
             {
@@ -2630,8 +2630,8 @@ namespace GalteVio
             _settings.Save(_dataDir);
             ApplyLocalizedLabels();
             // The new-tab page is rebuilt in the new language.
-            if (_activeTab?.Url == "meltevan://newtab")
-                NavigateTab(_activeTab, "meltevan://newtab");
+            if (_activeTab?.Url == NewTabPage.Url)
+                NavigateTab(_activeTab, NewTabPage.Url);
         }
 
         private void BtnCleanWin_Click(object sender, RoutedEventArgs e)
@@ -2686,8 +2686,8 @@ namespace GalteVio
             _settings.Save(_dataDir);
             TxtStatusLeft.Text = "Default search engine: " + label;
             // The new-tab page is rebuilt because it embeds the search engine.
-            if (_activeTab?.Url == "meltevan://newtab")
-                NavigateTab(_activeTab, "meltevan://newtab");
+            if (_activeTab?.Url == NewTabPage.Url)
+                NavigateTab(_activeTab, NewTabPage.Url);
         }
 
         private void MenuAbout_Click(object sender, RoutedEventArgs e)
@@ -2752,7 +2752,7 @@ namespace GalteVio
             if (ctrl && !shift && e.Key == Key.T)
             {
                 e.Handled = true;
-                await CreateTabAsync("meltevan://newtab");
+                await CreateTabAsync(NewTabPage.Url);
             }
             else if (ctrl && shift && e.Key == Key.T && _closedUrls.Count > 0)
             {

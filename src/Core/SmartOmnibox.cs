@@ -83,8 +83,8 @@ namespace GalteVio.Core
         {
             var input = rawInput.Trim();
             // Empty input and the new-tab address both lead to the new-tab page.
-            if (string.IsNullOrEmpty(input) || input.Equals("meltevan://newtab", StringComparison.OrdinalIgnoreCase))
-                return new OmniboxResolution(OmniboxActionKind.Navigate, "meltevan://newtab", "");
+            if (string.IsNullOrEmpty(input) || input.Equals(NewTabPage.Url, StringComparison.OrdinalIgnoreCase))
+                return new OmniboxResolution(OmniboxActionKind.Navigate, NewTabPage.Url, "");
 
             // Here one character after "?" is enough, so "?a" asks the assistant.
             if (input.StartsWith("?") && input.Length > 1)
